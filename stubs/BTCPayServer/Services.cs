@@ -26,7 +26,7 @@ namespace BTCPayServer.Services.Rates
 
     public class CurrencyNameTable
     {
-        private static readonly CurrencyData[] Currencies = [new("BTC", 8, "₿"), new("USD", 2, "$"), new("EUR", 2, "€"), new("CHF", 2)];
+        private static readonly CurrencyData[] Currencies = [new("BTC", 8, "₿"), new("USD", 2, "$"), new("EUR", 2, "€")];
 
         public CurrencyData GetCurrencyData(string currencyCode, bool useFallback) =>
             Currencies.FirstOrDefault(c => c.Code == currencyCode) ?? (useFallback ? new(currencyCode, 2) : null);
