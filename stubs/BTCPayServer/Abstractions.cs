@@ -6,7 +6,6 @@ namespace BTCPayServer.Abstractions.Contracts
 {
     public interface IBTCPayServerPlugin
     {
-        string Identifier { get; }
         string Name { get; }
         string Description { get; }
         void Execute(IServiceCollection services);
@@ -23,7 +22,6 @@ namespace BTCPayServer.Abstractions.Models
 {
     public abstract class BaseBTCPayServerPlugin : Contracts.IBTCPayServerPlugin
     {
-        public virtual string Identifier => GetType().Namespace;
         public abstract string Name { get; }
         public abstract string Description { get; }
         public abstract void Execute(IServiceCollection services);
@@ -34,7 +32,6 @@ namespace BTCPayServer.Abstractions.Models
         public enum StatusSeverity { Success, Error }
 
         public string Html { get; set; }
-        public string Message { get; set; }
         public StatusSeverity Severity { get; set; }
         public bool AllowDismiss { get; set; }
     }

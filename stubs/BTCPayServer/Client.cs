@@ -9,7 +9,7 @@ namespace BTCPayServer.Client
 
 namespace BTCPayServer.Client.Models
 {
-    public enum InvoiceStatus { New, Processing, Expired, Invalid, Settled }
+    public enum InvoiceStatus { New, Settled }
 
     public class CreateInvoiceRequest
     {

@@ -56,7 +56,7 @@ namespace BTCPayServer.Controllers
         public Task<InvoiceEntity> CreateInvoiceCoreRaw(CreateInvoiceRequest invoice, StoreData store, string serverUrl, List<string> additionalTags)
         {
             if (store.PaymentMethod == null)
-                throw new BitpayHttpException(400, "No payment method is set up for this store.");
+                throw new BitpayHttpException("No payment method is set up for this store.");
             var entity = new InvoiceEntity
             {
                 Id = Services.Apps.AppService.GetRandomOrderId(22), StoreId = store.Id, Price = invoice.Amount.Value,

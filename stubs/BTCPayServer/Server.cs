@@ -16,10 +16,7 @@ namespace BTCPayServer
         public const string SuccessMessage = nameof(SuccessMessage), ErrorMessage = nameof(ErrorMessage);
     }
 
-    public class BitpayHttpException(int code, string message) : Exception(message)
-    {
-        public int StatusCode => code;
-    }
+    public class BitpayHttpException(string message) : Exception(message);
 
     public class EventAggregator
     {
